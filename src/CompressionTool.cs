@@ -17,9 +17,9 @@ namespace BrariVan.Tool.CompressionTool
             "\tzipfilename -- name of the result zip file\n" +
             "\tarchivepath -- directory path to use inside of the archive\n" +
             "\tlogfilename -- optional log file to use. If log file is not specified, the tool will log to console.\n" +
-            "NOTE: If the output file already exists the input file(s) will be added to the existing archive\n" +
+            "NOTE: If the output file already exists it will be replaced\n" +
             "EXAMPLE:\n" +
-            "\tCompressionTool /file:myfile.exe /folder:c:\\temp /zip:output.zip /path:mypath /log:zip.log\n";
+            "\tCompressionTool /input:myfile.exe /input:c:\\temp /zip:output.zip /path:mypath /log:zip.log\n";
 
         const string MissingValueMsg = "Value of parameter {0} is missing.";
         const string BadParamNameMsg = "Parameter '{0}' was not recognized and will be ignored. Please check the spelling.";
