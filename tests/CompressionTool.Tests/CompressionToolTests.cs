@@ -66,13 +66,16 @@ namespace BrariVan.Tool.CompressionTool.Tests
         }
 
         [Fact]
-        public void PathPutsItemsUnderFolder()
+        public void UsageExamplePacksUnderPath()
         {
-            (int code, _) = Run("/input:a.txt", "/input:dir", "/zip:out.zip", "/path:mypath");
+            // The usage's example runs as printed once its paths are real ones.
+            string usage = Run().Output;
+            string example = usage.Split('\n').SkipWhile(l => l != "EXAMPLE:").ElementAt(1).Trim();
+            string[] args = example.Replace("myfile.exe", "a.txt").Replace("c:\\temp", "dir").Split(' ').Skip(1).ToArray();
 
-            Assert.Equal(0, code);
-            Assert.All(Entries("out.zip"), n => Assert.StartsWith("mypath/", n));
-            Assert.Contains("mypath/sub/c.txt", Entries("out.zip"));
+            Assert.Equal(0, Run(args).Code);
+            Assert.Equal(new[] { "mypath/", "mypath/a.txt", "mypath/b.txt", "mypath/sub/", "mypath/sub/c.txt" }, Entries("output.zip"));
+            Assert.Contains("Finished.", File.ReadAllText("zip.log"));
         }
 
         [Fact]
@@ -114,12 +117,6 @@ namespace BrariVan.Tool.CompressionTool.Tests
             Assert.DoesNotContain("stray", output3);
             Assert.False(File.Exists("out.zip"));
 
-            // The usage's example runs as printed once its paths are real ones.
-            string example = output3.Split('\n').SkipWhile(l => l != "EXAMPLE:").ElementAt(1).Trim();
-            string[] args = example.Replace("myfile.exe", "a.txt").Replace("c:\\temp", "dir").Split(' ').Skip(1).ToArray();
-            Assert.Equal(0, Run(args).Code);
-            Assert.Equal(new[] { "mypath/", "mypath/a.txt", "mypath/b.txt", "mypath/sub/", "mypath/sub/c.txt" }, Entries("output.zip"));
-            Assert.Contains("Finished.", File.ReadAllText("zip.log"));
         }
 
         [Fact]
