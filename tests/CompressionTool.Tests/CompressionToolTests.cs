@@ -116,7 +116,6 @@ namespace BrariVan.Tool.CompressionTool.Tests
             Assert.Contains("ERROR: Parameter /zip is missing.", output3);
             Assert.DoesNotContain("stray", output3);
             Assert.False(File.Exists("out.zip"));
-
         }
 
         [Fact]
