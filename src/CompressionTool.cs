@@ -94,10 +94,10 @@ namespace BrariVan.Tool.CompressionTool
                             zip.AddItem(item, _archivePath);
                             ShowMessage("done");
                         }
-                        catch (Exception exc1)
+                        catch (Exception exc)
                         {
                             ShowMessage("Exception '{0}' caught when adding {1}. The item will be ignored.",
-                                exc1.Message, item);
+                                exc.Message, item);
                         }
                     }
 
@@ -108,10 +108,10 @@ namespace BrariVan.Tool.CompressionTool
                     return 0;
                 }
             }
-            catch (Exception exc2)
+            catch (Exception exc)
             {
                 ShowMessage("Exception '{0}' caught when working on archive {1}. Exiting...",
-                                exc2.Message, _zipFileName);
+                                exc.Message, _zipFileName);
                 return -3;
             }
         }
@@ -207,9 +207,9 @@ namespace BrariVan.Tool.CompressionTool
             return true;
         }
 
-        void ReportMissingParam(string s)
+        void ReportMissingParam(string paramName)
         {
-            ShowError(string.Format(CultureInfo.CurrentCulture, MissingRequiredParamMsg, s));
+            ShowError(string.Format(CultureInfo.CurrentCulture, MissingRequiredParamMsg, paramName));
         }
 
         void ShowError(string msg)
